@@ -1,4 +1,6 @@
+using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 
 namespace AudioConnect.Views.Links
 {
@@ -10,6 +12,12 @@ namespace AudioConnect.Views.Links
         public LinkView()
         {
             InitializeComponent();
+        }
+
+        private void OnClick(object sender, RoutedEventArgs e)
+        {
+            var owner = ItemsControl.ItemsControlFromItemContainer(VisualTreeHelper.GetParent(this));
+            ((LinksVM)owner.DataContext).OnLinkClick((LinkVM)DataContext);
         }
     }
 }

@@ -104,19 +104,19 @@ namespace AudioConnect.Views.Main
         public string PageName => "MAIN";
 
         /// <summary>
-        /// Order matters: the watchers add to _stoppedDisposables before Start replaces it, so
-        /// those subscriptions sit in the first collection and are not disposed by Stop.
+        /// Order matters: Start replaces _stoppedDisposables, so it runs before the watchers add
+        /// to it, and Stop disposes their subscriptions.
         /// </summary>
         protected override void OnInitialize()
         {
             base.OnInitialize();
+            Start();
             StartBroadcasting();
             WatchHeartbeats();
             WatchVolumeDevices();
             GuardMultiSessions();
             UpdateProcessPriority();
             RestartSessionsOnDeviceSelectionChange();
-            Start();
         }
 
         protected override IEnumerable<IChildScreen> GetChildren()
