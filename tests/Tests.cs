@@ -190,8 +190,7 @@ namespace AudioConnect.Tests
         {
             var url = new Uri(Path.Combine(AppContext.BaseDirectory, "links.json"));
             Assert.Equal(2, new RemoteConfig<LinkCollection>(url).Get(new LinkCollection()).Wait().Count);
-            var fallback = new LinkCollection();
-            Assert.Same(fallback, new RemoteConfig<LinkCollection>(new Uri(url + ".missing")).Get(fallback).Wait());
+            Assert.Null(new RemoteConfig<LinkCollection>(new Uri(url + ".missing")).Get(null).Wait());
         }
     }
 

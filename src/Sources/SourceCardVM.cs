@@ -26,7 +26,7 @@ namespace AudioConnect.Views.Sources
             get => _selectedDevice;
             set
             {
-                // Refilling the list clears its selection: that is no choice.
+                // null while the list is refilled
                 if (value != null && value != _selectedDevice)
                 {
                     _store.Select(value);

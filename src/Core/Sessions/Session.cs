@@ -94,7 +94,7 @@ namespace AudioConnect.Sessions
             }
             catch (Exception)
             {
-                // The connection is closed; ReadHeartbeats reports it.
+                // Closed: ReadHeartbeats reports it.
             }
         }
 
