@@ -12,7 +12,7 @@ namespace AudioConnect.Views.LifeCycle
 
     public class ShowFirewallScreenAction : StartupAction
     {
-        public ShowFirewallScreenAction() : base()
+        public ShowFirewallScreenAction()
         {
         }
     }

@@ -6,6 +6,8 @@ using System.Reactive.Linq;
 using AudioConnect.Errors;
 using AudioConnect.Guards;
 using AudioConnect.Network;
+using AudioConnect.Network.Config;
+using AudioConnect.Network.HeartBeat;
 using AudioConnect.Network.Listener;
 using AudioConnect.Premium;
 using AudioConnect.Rx;
@@ -214,7 +216,7 @@ namespace AudioConnect.Views.Main
         /// Reads the premium configuration carried by the client's network config before its
         /// session is created.
         /// </summary>
-        private void UnlockPremiumIfPossible(AudioConnect.Network.Config.ClientNetworkConfig config)
+        private void UnlockPremiumIfPossible(ClientNetworkConfig config)
         {
             _premiumManager.Read(config.Config);
         }
@@ -293,17 +295,17 @@ namespace AudioConnect.Views.Main
         {
             switch (heartbeat.Status)
             {
-                case AudioConnect.Network.HeartBeat.HeartBeatStatus.None:
+                case HeartBeatStatus.None:
                     break;
-                case AudioConnect.Network.HeartBeat.HeartBeatStatus.TimedOut:
+                case HeartBeatStatus.TimedOut:
                     Analytics.SendEvent("heartbeat", "timed out");
                     _sessions.Stop(heartbeat.Session);
                     break;
-                case AudioConnect.Network.HeartBeat.HeartBeatStatus.StopRequested:
+                case HeartBeatStatus.StopRequested:
                     Analytics.SendEvent("heartbeat", "stop requested");
                     _sessions.Stop(heartbeat.Session);
                     break;
-                case AudioConnect.Network.HeartBeat.HeartBeatStatus.IsReconnecting:
+                case HeartBeatStatus.IsReconnecting:
                     Analytics.SendEvent("heartbeat", "reconnecting");
                     _sessions.Stop(heartbeat.Session);
                     break;
